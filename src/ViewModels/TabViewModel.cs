@@ -1,7 +1,6 @@
 using Livet;
 using Livet.Commands;
 using Livet.Messaging;
-using Livet.Messaging.IO;
 using System.Linq.Expressions;
 using System.Reactive.Linq;
 using Belvetra.FutonWriter.Models;
