@@ -131,7 +131,7 @@ namespace Belvetra.FutonWriter.Models
                         tab.Entry = MergeOrAddEntry(res, res.DateId.Contains('/') ? this.EntrysCache : this.DraftsCache);
                         tab.LoadEntry();
                         this.Tabs.Add(tab);
-                    });
+                    }, ex => { });
             }
         }
 
@@ -193,7 +193,8 @@ namespace Belvetra.FutonWriter.Models
         {
             var client = this.CreateHatenaDiaryClient();
             // Only a tab whose entry is already published is edited in place; a new tab or a draft
-            // tab is posted as a new entry, and the draft stays where it is.
+            // tab is posted as a new entry, and the draft stays where it is. A failed post leaves the
+            // tab as it was, unsaved.
             if (tab.Entry != null && tab.Entry.DateId.Contains('/'))
                 client.EditEntry(tab.Entry.DateId, tab.Title, tab.Content, null)
                     .Finally(() => this.OnPostEntryCompleted(EventArgs.Empty))
@@ -201,7 +202,7 @@ namespace Belvetra.FutonWriter.Models
                     {
                         tab.Entry = MergeOrAddEntry(res, this.EntrysCache);
                         tab.LoadEntry();
-                    });
+                    }, ex => { });
             else
                 client.PostEntry(tab.Title, tab.Content, null)
                     .Finally(() => this.OnPostEntryCompleted(EventArgs.Empty))
@@ -209,7 +210,7 @@ namespace Belvetra.FutonWriter.Models
                     {
                         tab.Entry = MergeOrAddEntry(res, this.EntrysCache);
                         tab.LoadEntry();
-                    });
+                    }, ex => { });
         }
 
         #region PostDraftCompleted event
@@ -245,7 +246,7 @@ namespace Belvetra.FutonWriter.Models
         {
             var client = this.CreateHatenaDiaryClient();
             // Only a tab opened from a draft is edited as that draft; a new tab or a published
-            // entry is posted as a new draft.
+            // entry is posted as a new draft. A failed post leaves the tab as it was, unsaved.
             if (tab.Entry != null && !tab.Entry.DateId.Contains('/'))
                 client.EditDraft(tab.Entry.DateId, tab.Title, tab.Content, null)
                     .Finally(() => this.OnPostDraftCompleted(EventArgs.Empty))
@@ -253,7 +254,7 @@ namespace Belvetra.FutonWriter.Models
                     {
                         tab.Entry = MergeOrAddEntry(res, this.DraftsCache);
                         tab.LoadEntry();
-                    });
+                    }, ex => { });
             else
                 client.PostDraft(tab.Title, tab.Content, null)
                     .Finally(() => this.OnPostDraftCompleted(EventArgs.Empty))
@@ -261,7 +262,7 @@ namespace Belvetra.FutonWriter.Models
                     {
                         tab.Entry = MergeOrAddEntry(res, this.DraftsCache);
                         tab.LoadEntry();
-                    });
+                    }, ex => { });
         }
 
         public ObservableCollection<DiaryEntry> EntrysCache { get; private set; }
@@ -269,10 +270,19 @@ namespace Belvetra.FutonWriter.Models
 
         /// <summary>
         /// Cache entries are matched by DateId. SingleOrDefault throws if the collection holds two
-        /// with the same DateId.
+        /// with the same DateId. The caches are changed on the UI thread alone, so merges from the
+        /// fetch threads never race one another or the views.
         /// </summary>
         private static DiaryEntry MergeOrAddEntry(DiaryEntry entry, ICollection<DiaryEntry> targetCollection)
         {
+            if (!DispatcherHelper.UIDispatcher.CheckAccess())
+            {
+                DiaryEntry merged = null;
+                var done = new ManualResetEvent(false);
+                DispatcherHelper.BeginInvoke(() => { merged = MergeOrAddEntry(entry, targetCollection); done.Set(); });
+                done.WaitOne();
+                return merged;
+            }
             var res = targetCollection.SingleOrDefault(e => e.DateId == entry.DateId);
             if (res == null)
             {
@@ -307,9 +317,9 @@ namespace Belvetra.FutonWriter.Models
                         // nothing ends the loop.
                         var o = this.CreateHatenaDiaryClient().GetEntrys(page++);
                         var flag = false;
-                        // The flag records whether this page produced any item. The merge runs on
-                        // the background thread, not on the UI thread.
-                        o.ForEach(e => { MergeOrAddEntry(e, this.EntrysCache); flag = true; });
+                        // The flag records whether this page produced any item; a page that fails
+                        // ends the loop as an empty one does. The merge runs on the UI thread.
+                        o.Catch(Observable.Empty<DiaryEntry>()).ForEach(e => { MergeOrAddEntry(e, this.EntrysCache); flag = true; });
                         if (!flag) break;
                     }
                 }) { IsBackground = true };
@@ -326,7 +336,7 @@ namespace Belvetra.FutonWriter.Models
                 {
                     var o = this.CreateHatenaDiaryClient().GetDrafts(page++);
                     var flag = false;
-                    o.ForEach(e => { MergeOrAddEntry(e, this.DraftsCache); flag = true; });
+                    o.Catch(Observable.Empty<DiaryEntry>()).ForEach(e => { MergeOrAddEntry(e, this.DraftsCache); flag = true; });
                     if (!flag) break;
                 }
             }) { IsBackground = true };

@@ -1,3 +1,5 @@
+using System;
+using System.Windows.Threading;
 using Livet;
 using Livet.Messaging;
 using Livet.Commands;
@@ -21,11 +23,12 @@ namespace Belvetra.FutonWriter.ViewModels
 
         /// <summary>
         /// The view closes itself on the "CloseWindow" message; the key must match the view's
-        /// messenger trigger.
+        /// messenger trigger. The message is raised on the UI thread once the window opened by the
+        /// modal call has come up, so a close asked for before that is not lost.
         /// </summary>
         public void CloseWindow()
         {
-            Messenger.Raise(new InteractionMessage("CloseWindow"));
+            DispatcherHelper.UIDispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() => Messenger.Raise(new InteractionMessage("CloseWindow"))));
         }
     }
 }

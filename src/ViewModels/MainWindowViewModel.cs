@@ -31,18 +31,18 @@ namespace Belvetra.FutonWriter.ViewModels
             {
                 // The modal window blocks until it closes. It is raised from BeginInvoke so the
                 // GetEntryInfoStarted call inside AddTab can return and the fetch can go on.
+                var vm = new AsyncProcessWindowViewModel() { ProcessDescription = "記事を取得しています。" };
+                var completed = false;
+                var handler = new EventHandler<EventArgs>((x, y) => { completed = true; vm.CloseWindow(); });
+                // The handler is attached before the fetch starts and detached after the modal call,
+                // and a fetch that ends before the window is raised keeps it from opening.
+                this.model.GetEntryInfoCompleted += handler;
                 var th = new Thread(() =>
                 {
-                    var vm = new AsyncProcessWindowViewModel() { ProcessDescription = "記事を取得しています。" };
-                    var handler = new EventHandler<EventArgs>((x, y) => vm.CloseWindow());
-
                     DispatcherHelper.BeginInvoke(() =>
                     {
-                        // The handler is attached before the modal call and detached after it
-                        // closes, so each window is closed only by its own fetch.
-                        this.model.GetEntryInfoCompleted += handler;
-
-                        this.Messenger.Raise(new TransitionMessage(vm, Livet.Messaging.TransitionMode.Modal, "ShowAsyncProcessWindow"));
+                        if (!completed)
+                            this.Messenger.Raise(new TransitionMessage(vm, Livet.Messaging.TransitionMode.Modal, "ShowAsyncProcessWindow"));
 
                         this.model.GetEntryInfoCompleted -= handler;
                     });

@@ -22,8 +22,8 @@ namespace Belvetra.FutonWriter.ViewModels
             public TabInfo(string name, ObservableCollection<DiaryEntry> entrys)
             {
                 this.Name = name;
-                // The cache is wrapped for the UI dispatcher so it can be filled from another
-                // thread, and entries are listed with the most recently edited first.
+                // The cache, which the model fills on the UI thread, is wrapped for the UI
+                // dispatcher, and entries are listed with the most recently edited first.
                 Entrys = new System.Windows.Data.CollectionViewSource()
                 {
                     Source = entrys.CreateReadOnlyNotificationDispatcherCollection(e => e, Livet.DispatcherHelper.UIDispatcher)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -12,6 +13,7 @@ using Belvetra.FutonWriter.ReactiveHatenaApi;
 using Belvetra.FutonWriter.ViewModels;
 using HatenaDiaryServer;
 using Livet;
+using Livet.Messaging;
 using Xunit;
 
 namespace Belvetra.FutonWriter.Tests
@@ -58,10 +60,15 @@ namespace Belvetra.FutonWriter.Tests
             return vm;
         }
 
+        private static Model ModelOf(MainWindowViewModel vm)
+        {
+            return (Model)typeof(MainWindowViewModel).GetField("model", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(vm);
+        }
+
         /// <summary>
         /// Pumps the dispatcher, which gets what other threads hand back, until done or 10 seconds.
         /// </summary>
-        private static void WaitFor(Func<bool> done)
+        private static bool Pump(Func<bool> done)
         {
             for (var i = 0; i < 500 && !done(); i++)
             {
@@ -70,7 +77,12 @@ namespace Belvetra.FutonWriter.Tests
                 Dispatcher.PushFrame(frame);
                 Thread.Sleep(20);
             }
-            Assert.True(done());
+            return done();
+        }
+
+        private static void WaitFor(Func<bool> done)
+        {
+            Assert.True(Pump(done));
         }
 
         private static void DeleteSettingsFile()
@@ -200,10 +212,17 @@ namespace Belvetra.FutonWriter.Tests
                 client.PostDraft("下書き" + i, "下書き本文" + i, null).Wait();
             }
             var vm = SignedIn();
-            var model = (Model)typeof(MainWindowViewModel).GetField("model", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(vm);
+            var model = ModelOf(vm);
+            var ui = Thread.CurrentThread;
+            var changedElsewhere = 0;
+            NotifyCollectionChangedEventHandler watch = (sender, e) => { if (Thread.CurrentThread != ui) Interlocked.Increment(ref changedElsewhere); };
+            model.EntrysCache.CollectionChanged += watch;
+            model.DraftsCache.CollectionChanged += watch;
             model.RefreshEntrysCache();
             model.RefreshDraftsCache();
             WaitFor(() => model.EntrysCache.Count == 11 && model.DraftsCache.Count == 11);
+            // The caches, which the open window lists, change on the UI thread alone.
+            Assert.Equal(0, changedElsewhere);
 
             // The fetch answers on another thread; the tab reaches the view model through the dispatcher.
             var entry = model.EntrysCache.Single(e => e.Title == "記事1");
@@ -237,6 +256,41 @@ namespace Belvetra.FutonWriter.Tests
         public void WrongPasswordEndsInError()
         {
             Assert.ThrowsAny<WebException>(() => Client("wrong").GetEntrys(1).ToList().Wait());
+
+            var vm = SignedIn();
+            var model = ModelOf(vm);
+            vm.Settings.Password = "wrong";
+            var ended = new ManualResetEvent(false);
+            model.GetEntryInfoCompletedEvent.Raised += (sender, e) => ended.Set();
+            model.PostEntryCompletedEvent.Raised += (sender, e) => ended.Set();
+            model.PostDraftCompletedEvent.Raised += (sender, e) => ended.Set();
+            // As the main window does, but each window comes up only after its work has ended; it
+            // stays up until its view model closes it.
+            var leftOpen = 0;
+            vm.Messenger.Raised += (sender, message) =>
+            {
+                ended.WaitOne(10000);
+                var closed = false;
+                ((TransitionMessage)message).TransitionViewModel.Messenger.Raised += (x, y) => closed = true;
+                if (!Pump(() => closed))
+                    leftOpen++;
+            };
+
+            // A failed entry fetch adds no tab, and its window, queued before the fetch ended, is not
+            // left open.
+            model.AddTab(new DiaryEntry() { DateId = "20261214/1" });
+            Assert.True(ended.WaitOne(10000));
+
+            // A failed post leaves the tab unsaved.
+            var tab = vm.SelectedTab;
+            tab.Content = "本文";
+            ended.Reset();
+            vm.PostEntryCommand.Execute(null);
+            ended.Reset();
+            vm.PostDraftCommand.Execute(null);
+            Assert.Equal(0, leftOpen);
+            Assert.Same(tab, Assert.Single(vm.Tabs));
+            Assert.True(tab.Modified);
         }
     }
 }
