@@ -316,11 +316,11 @@ namespace Belvetra.FutonWriter.Models
                         // Pages are requested from 1 upward, and the first page that yields
                         // nothing ends the loop.
                         var o = this.CreateHatenaDiaryClient().GetEntrys(page++);
-                        var flag = false;
-                        // The flag records whether this page produced any item; a page that fails
+                        var anyEntry = false;
+                        // anyEntry records whether this page produced any entry; a page that fails
                         // ends the loop as an empty one does. The merge runs on the UI thread.
-                        o.Catch(Observable.Empty<DiaryEntry>()).ForEach(e => { MergeOrAddEntry(e, this.EntrysCache); flag = true; });
-                        if (!flag) break;
+                        o.Catch(Observable.Empty<DiaryEntry>()).ForEach(e => { MergeOrAddEntry(e, this.EntrysCache); anyEntry = true; });
+                        if (!anyEntry) break;
                     }
                 }) { IsBackground = true };
             th.Start();
@@ -335,9 +335,9 @@ namespace Belvetra.FutonWriter.Models
                 while (true)
                 {
                     var o = this.CreateHatenaDiaryClient().GetDrafts(page++);
-                    var flag = false;
-                    o.Catch(Observable.Empty<DiaryEntry>()).ForEach(e => { MergeOrAddEntry(e, this.DraftsCache); flag = true; });
-                    if (!flag) break;
+                    var anyEntry = false;
+                    o.Catch(Observable.Empty<DiaryEntry>()).ForEach(e => { MergeOrAddEntry(e, this.DraftsCache); anyEntry = true; });
+                    if (!anyEntry) break;
                 }
             }) { IsBackground = true };
             th.Start();
