@@ -135,7 +135,7 @@ namespace Belvetra.FutonWriter.Models
             }
         }
 
-        public bool SetUserNameAndPassword
+        public bool IsUserNameAndPasswordSet
         {
             get
             {

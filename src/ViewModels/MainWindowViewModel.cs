@@ -125,7 +125,7 @@ namespace Belvetra.FutonWriter.ViewModels
         {
             // Posting needs both credentials, a selected tab and content that is not blank; a
             // blank title alone does not block it.
-            return this.model.SetUserNameAndPassword && this.SelectedTab != null && !string.IsNullOrWhiteSpace(this.SelectedTab.Content);
+            return this.model.IsUserNameAndPasswordSet && this.SelectedTab != null && !string.IsNullOrWhiteSpace(this.SelectedTab.Content);
         }
 
         private void PostEntry()
@@ -175,7 +175,7 @@ namespace Belvetra.FutonWriter.ViewModels
 
         private bool CanPostDraft()
         {
-            return this.model.SetUserNameAndPassword && this.SelectedTab != null && !string.IsNullOrWhiteSpace(this.SelectedTab.Content);
+            return this.model.IsUserNameAndPasswordSet && this.SelectedTab != null && !string.IsNullOrWhiteSpace(this.SelectedTab.Content);
         }
 
         private void PostDraft()
