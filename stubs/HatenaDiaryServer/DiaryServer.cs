@@ -91,7 +91,12 @@ namespace HatenaDiaryServer
                         return;
                     }
                     using (var response = context.Response)
+                    {
+                        // Mono's client now and then fails on a kept-alive connection, so each answer
+                        // closes its own.
+                        response.KeepAlive = false;
                         this.Answer(context.Request, response);
+                    }
                 }
             }) { IsBackground = true }.Start();
         }
